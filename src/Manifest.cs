@@ -44,8 +44,8 @@ namespace BombClash
             {
                 rsa.ImportParameters(new RSAParameters
                 {
-                    Modulus = Convert.FromBase64String("sVsZqTLYJgf7jooZNzySBpX+UdgSVWqKYVWndmHwQHByV+XcmtYotqJiyw0/RvFVQZpcA3luCEabQt1EBiGvBqHtYaNJxBkirdLygR9hVit7i10tYQZ+saoqbTezFUVOA8meEDGqBzc7EoK7K0JitJ6C/ZvY9lV+J3tp1tWYQksUXzWXB1/kfOY7gvRXJbXTlzq1lbFjI+nxrVc+Pmf/GqpxdivIPB6Lr2X0lFJaNEv78hPpxFxTLTfaY3/CyEJzca3dVj5y3rNJDrALRPwub6Yxvj5yCJjvOLUw0uaqpkcoC5zzoyVq776emdMhva1/fyfVcDe1bLV8dys5GNQlQw=="),
-                    Exponent = Convert.FromBase64String("AQAB")
+                    Modulus = Convert.FromBase64String(BuildConfig.KeyModulus),
+                    Exponent = Convert.FromBase64String(BuildConfig.KeyExponent)
                 });
                 // The payload must verify against the built-in key before any of it is parsed.
                 if (!rsa.VerifyData(payload, "SHA256", sig))

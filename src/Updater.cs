@@ -15,7 +15,7 @@ namespace BombClash
     internal class Updater
     {
         const int Workers = 4;
-        static readonly string Base = "https://launcher-cdn.example/gate/update/".EndsWith("/") ? "https://launcher-cdn.example/gate/update/" : "https://launcher-cdn.example/gate/update//";
+        static readonly string Base = BuildConfig.UpdateUrl.EndsWith("/") ? BuildConfig.UpdateUrl : BuildConfig.UpdateUrl + "/";
         static readonly string[] KeyFiles = { "GameAssembly.dll", "UnityPlayer.dll", "global-metadata.dat" };
 
         public volatile string Status = "";
