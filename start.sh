@@ -10,7 +10,8 @@ set -e
 . "$(dirname "$0")/stubs/env.sh"
 home=${BOMBCLASH_HOME:-$HOME/BombClash}
 
-# The sample game folder: the stand-in game as its exe and blank engine files (Updater.KeyFiles).
+# The sample game folder: the stand-in game as its exe and blank engine files (Updater.KeyFiles),
+# GameAssembly.dll of random bytes, large enough that the download shows its progress.
 game=$stubs/bin/game
 if [ ! -d "$game" ]; then
     mkdir -p "$game/BombGame_Data/il2cpp_data/Metadata"

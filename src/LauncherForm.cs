@@ -110,7 +110,7 @@ namespace BombClash
             Manifest m = p == Phase.Ready ? up.Manifest : up.Pending;
             status.Text = up.Status;
             bar.Visible = sizes.Visible = busy;
-            bar.Value = total > 0 ? (int)(Math.Max(0, Math.Min(done, total)) * 1000 / total) : 0;
+            bar.Value = total > 0 ? (int)(Math.Min(done, total) * 1000 / total) : 0;
             sizes.Text = Util.Mb(done) + " / " + Util.Mb(total);
             if (p == Phase.Ready)
                 info.Text = (!up.Updated ? "Phiên bản " : up.FirstInstall ? "Đã cài phiên bản " : "Đã cập nhật lên phiên bản ") + m.Version;

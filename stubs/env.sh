@@ -5,8 +5,8 @@ stubs=$root/stubs
 launcher=$root/src/bin/Debug/net48/BombClash.exe
 server=$stubs/updateserver/bin/Debug/net48/UpdateServer.exe
 
-dotnet build -nologo -v q "$root/src/BombClash.csproj" >/dev/null
-dotnet build -nologo -v q "$stubs/updateserver/UpdateServer.csproj" >/dev/null
+dotnet build -nologo -v q "$root/src/BombClash.csproj"
+dotnet build -nologo -v q "$stubs/updateserver/UpdateServer.csproj"
 mkdir -p "$stubs/bin"
 [ "$stubs/bin/kernel32.so" -nt "$stubs/kernel32.c" ] || gcc -O2 -shared -fPIC -o "$stubs/bin/kernel32.so" "$stubs/kernel32.c" -ldl
 [ "$stubs/bin/BombGame.exe" -nt "$stubs/game/game.c" ] || gcc -O2 -o "$stubs/bin/BombGame.exe" "$stubs/game/game.c"

@@ -3,8 +3,8 @@
    - DeleteFileW, which Setup.Install calls to drop the Zone.Identifier stream: Mono maps
      kernel32.dll to itself, which has no such export.
    - Starting any .exe: Windows needs no execute bit, but the launcher writes the game's exe
-     without one. Mono asks access(X_OK) before it starts a file, so an .exe asked about so is
-     given its execute bits first. */
+     without one. Mono asks access(X_OK) before it starts a file, so an .exe that it asks about
+     gets its execute bits first. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <string.h>

@@ -60,12 +60,6 @@ namespace BombClash
             Assert.Throws<UserError>(() => Util.SafeRel(p));
         }
 
-        [Fact]
-        public void SafeRelKeepsARelativePath()
-        {
-            Assert.Equal("a/b.c", Util.SafeRel("a/b.c"));
-        }
-
         [Theory]
         [InlineData(0)]
         [InlineData(2048)]

@@ -3,7 +3,7 @@
 # the settings that a run here uses.
 set -e
 . "$(dirname "$0")/../stubs/env.sh"
-dotnet build -nologo -v q "$root/tests/Tests.csproj" >/dev/null
+dotnet build -nologo -v q "$root/tests/Tests.csproj"
 results=$root/tests/bin/results.xml
 status=0
 xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
