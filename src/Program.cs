@@ -63,7 +63,7 @@ namespace BombClash
                 Log.Write("old Windows " + Environment.OSVersion + ": sent to " + url);
                 MessageBox.Show("Bomb Clash bản PC cần Windows 10 trở lên, máy này chạy Windows cũ hơn nên không mở được game." +
                     "\n\nBấm OK để chơi trên trình duyệt (" + url + "), dùng chung tài khoản với bản PC.",
-                    "Bomb Clash", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    Paths.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 try { System.Diagnostics.Process.Start(url); } catch { }
                 return;
             }

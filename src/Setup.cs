@@ -26,8 +26,8 @@ namespace BombClash
                 return;
             try
             {
-                Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Bomb Clash.lnk"));
-                Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Bomb Clash.lnk"));
+                Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Paths.AppName + ".lnk"));
+                Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Paths.AppName + ".lnk"));
             }
             catch (Exception e)
             {
@@ -47,7 +47,7 @@ namespace BombClash
             t.InvokeMember("TargetPath", BindingFlags.SetProperty, null, s, new object[] { Paths.Launcher });
             t.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, s, new object[] { Paths.Home });
             t.InvokeMember("IconLocation", BindingFlags.SetProperty, null, s, new object[] { Paths.Launcher + ",0" });
-            t.InvokeMember("Description", BindingFlags.SetProperty, null, s, new object[] { "Bomb Clash" });
+            t.InvokeMember("Description", BindingFlags.SetProperty, null, s, new object[] { Paths.AppName });
             t.InvokeMember("Save", BindingFlags.InvokeMethod, null, s, null);
             // Released explicitly so the COM objects do not wait for the finalizer.
             Marshal.ReleaseComObject(s);
@@ -62,10 +62,9 @@ namespace BombClash
             {
                 // Written under the current user, so no elevation is needed; the same key is
                 // deleted on uninstall.
-                using (var k = Registry.CurrentUser.CreateSubKey(
-                    @"Software\Microsoft\Windows\CurrentVersion\Uninstall\BombClash"))
+                using (var k = Registry.CurrentUser.CreateSubKey(Paths.UninstallKey))
                 {
-                    k.SetValue("DisplayName", "Bomb Clash");
+                    k.SetValue("DisplayName", Paths.AppName);
                     k.SetValue("DisplayIcon", Paths.Launcher + ",0");
                     k.SetValue("Publisher", "VelsaRo");
                     k.SetValue("InstallLocation", Paths.Home);
@@ -127,17 +126,17 @@ namespace BombClash
 
         public static void Uninstall()
         {
-            if (System.Windows.Forms.MessageBox.Show("Gỡ Bomb Clash khỏi máy này?", "Bomb Clash",
+            if (System.Windows.Forms.MessageBox.Show("Gỡ Bomb Clash khỏi máy này?", Paths.AppName,
                     System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question)
                 != System.Windows.Forms.DialogResult.Yes)
                 return;
             foreach (var lnk in new[] {
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Bomb Clash.lnk"),
-                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Bomb Clash.lnk") })
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Paths.AppName + ".lnk"),
+                Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), Paths.AppName + ".lnk") })
                 Util.TryDelete(lnk);
             // The false argument means a missing key raises no error; any other error is ignored
             // so removal goes on.
-            try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BombClash", false); }
+            try { Registry.CurrentUser.DeleteSubKeyTree(Paths.UninstallKey, false); }
             catch (Exception) { }
             try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\VelsaRo\Bomb Clash", false); }
             catch (Exception) { }
@@ -147,7 +146,7 @@ namespace BombClash
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe",
                 "/c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"" + Paths.Home + "\"")
             { CreateNoWindow = true, UseShellExecute = false });
-            System.Windows.Forms.MessageBox.Show("Đã gỡ Bomb Clash.", "Bomb Clash");
+            System.Windows.Forms.MessageBox.Show("Đã gỡ Bomb Clash.", Paths.AppName);
         }
     }
 }
