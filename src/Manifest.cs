@@ -31,7 +31,7 @@ namespace BombClash
         /// </summary>
         public static Manifest Load(byte[] blob)
         {
-            int nl = Array.IndexOf(blob, (byte)10);
+            int nl = Array.IndexOf(blob, (byte)'\n');
             // nl <= 0 covers both a missing newline and an empty signature line.
             if (nl <= 0) throw new UserError("Dữ liệu cập nhật bị hỏng");
             byte[] payload = new byte[blob.Length - nl - 1];
